@@ -154,7 +154,7 @@ namespace ZeroTrustLibrary
 
 
             RSA rsa;
-            if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
+            if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
                 rsa = new RSACryptoServiceProvider();
             }
