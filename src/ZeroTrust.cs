@@ -35,7 +35,7 @@ namespace ZeroTrustLibrary
             var clientHandler = new HttpClientHandler();
             clientHandler.ClientCertificateOptions = ClientCertificateOption.Manual;
             clientHandler.ServerCertificateCustomValidationCallback
-                = (httpRequestMessage, cert, cetChain, policyErrors) =>
+                = (httpRequestMessage, cert, certChain, policyErrors) =>
                 {
                     return policyErrors == SslPolicyErrors.None;
             };
@@ -74,7 +74,7 @@ namespace ZeroTrustLibrary
             aes.IV = new byte[16];
         }
 
-        private static string Base64URLEecode(byte[] data)
+        private static string Base64URLEncode(byte[] data)
         {
             string base64code = Convert.ToBase64String(data);
             base64code = base64code.TrimEnd('=');
@@ -264,9 +264,9 @@ namespace ZeroTrustLibrary
             public String getJWTString()
             {
                 
-                string jwtHeader = Base64URLEecode(System.Text.Encoding.UTF8.GetBytes("{\"alg\":\"RS256\",\"typ\":\"JWT\",\"kid\":\"" + kid + "\"}"));
+                string jwtHeader = Base64URLEncode(System.Text.Encoding.UTF8.GetBytes("{\"alg\":\"RS256\",\"typ\":\"JWT\",\"kid\":\"" + kid + "\"}"));
                 
-                string jwtBody = Base64URLEecode(
+                string jwtBody = Base64URLEncode(
                     System.Text.Encoding.UTF8.GetBytes(
                     System.Text.Json.JsonSerializer.Serialize(user)
                     )
