@@ -78,7 +78,6 @@ namespace ZeroTrustLibrary
         {
             string base64code = Convert.ToBase64String(data);
             base64code = base64code.TrimEnd('=');
-            base64code = base64code.TrimEnd('=');
             //Must be web safe
             return base64code.Replace('/', '_').Replace('+', '-');
         }
@@ -102,8 +101,7 @@ namespace ZeroTrustLibrary
                 default:
                     break;
             }
-            byte[] rawData = Convert.FromBase64String(base64code);
-            return rawData;
+            return Convert.FromBase64String(base64code);
         }
 
         private static void writeLog(String log)
@@ -271,8 +269,7 @@ namespace ZeroTrustLibrary
                     System.Text.Json.JsonSerializer.Serialize(user)
                     )
                 );
-                string jwtString = jwtHeader + "." + jwtBody + "." + token;
-                return jwtString;
+                return jwtHeader + "." + jwtBody + "." + token;
             }
 
             public bool verifyToken(RSA rsa)
